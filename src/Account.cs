@@ -45,6 +45,9 @@ internal sealed class Account {
         /// <summary>Signed up, but waiting for the account to be given
         /// the app.</summary>
         Pending,
+
+        /// <summary>Allowed to use the app without a plan of its own.</summary>
+        Free,
     }
 
     /// <summary>Where the account stands and what to say about it.</summary>

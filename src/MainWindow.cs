@@ -174,14 +174,14 @@ internal sealed class MainWindow : Window
         // As the default button, Start is pressed by Enter when the focused control doesn't take
         // the key itself.
         startButton.IsDefault = true;
-        stopButton = UI.Button("Stop", model.StopCaptions, icon: "\uE71A",
+        stopButton = UI.Button("Stop", model.StopCaptions, glyph: "\uE71A",
             tip: "Stop captions (S, or Ctrl+Alt+S in another app)");
-        clearButton = UI.Button("Clear", model.ClearCaptions, icon: "\uE75C",
+        clearButton = UI.Button("Clear", model.ClearCaptions, glyph: "\uE75C",
             tip: "Clear captions (C, or Ctrl+Alt+C in another app)");
         smallButton = UI.Button("Small window", () => Views.SmallWindow.Show(model, this), false, "\uE944",
             tip: "A small window with only your captions, to keep beside your video conversation (Ctrl+Shift+M).");
         settingsButton = UI.Button("Settings", () => Views.SettingsWindow.Open(model, this),
-            icon: "\uE713");
+            glyph: "\uE713");
         // A small accent dot marks an available update.
         settingsDot = new Border
         {

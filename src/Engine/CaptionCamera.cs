@@ -162,6 +162,22 @@ public sealed class CaptionCamera : IDisposable
         }
     }
 
+    /// <summary>
+    /// Puts one 1920x1080 BGRA frame into the shared frame file. The sequence is odd while the
+    /// pixels are being written and even once they are all there, so the camera never takes a
+    /// half-written frame; nothing is written before the file is open.
+    /// </summary>
+    public void WriteFrame(byte[] bgra)
+    {
+        lock (gate)
+        {
+            if (view == null) return;
+            view.Write(16, ++sequence);
+            view.WriteArray(Header, bgra, 0, bgra.Length);
+            view.Write(16, ++sequence);
+        }
+    }
+
     public void Dispose()
     {
         // Errors from the stop export are ignored so the mapping is still released; stop is null

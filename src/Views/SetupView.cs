@@ -45,7 +45,7 @@ internal sealed class SetupView : ContentControl
         this.finish = finish;
         back = UI.Button("Back", () => Go(page - 1));
         // On LastPage Continue stops advancing and calls finish, so Done ends the setup.
-        next = UI.Button("Continue", () => { if (page < LastPage) Go(page + 1); else finish(); }, primary: true, width: 110);
+        next = UI.Button("Continue", () => { if (page < LastPage) Go(page + 1); else finish(); }, accent: true, minWidth: 110);
         next.IsDefault = true;
         // Later moves ahead one page without the checks that gate Continue; Refresh shows it only
         // on page 3 while the caption camera is off.
@@ -117,7 +117,7 @@ internal sealed class SetupView : ContentControl
     // --- pages ---
 
     private static UIElement Header(string title, string subtitle) =>
-        UI.Stack(4, UI.Title(title), UI.Text(subtitle, 14, fg: UI.Secondary));
+        UI.Stack(4, UI.Title(title), UI.Text(subtitle, 14, color: UI.Secondary));
 
     private UIElement Welcome()
     {
@@ -135,13 +135,13 @@ internal sealed class SetupView : ContentControl
             UI.Icon(112).With(i => i.HorizontalAlignment = HorizontalAlignment.Center),
             UI.Stack(6,
                 UI.Title("Welcome to MelriTec", 26).With(t => t.HorizontalAlignment = HorizontalAlignment.Center),
-                UI.Text("Captions of your signing, under your video, in any video conversation.", 15, fg: UI.Secondary)
+                UI.Text("Captions of your signing, under your video, in any video conversation.", 15, color: UI.Secondary)
                     .With(t => t.TextAlignment = TextAlignment.Center)),
             UI.Stack(14,
                 Item("\uE77B", "Create an account or sign in", "then wait for Sam to approve a new account."),
                 Item("\uE722", "Turn on your camera", "so the app can watch your signing."),
                 Item("\uE714", "Turn on the caption camera", "a camera named MelriTec that Zoom, Teams, Webex and other apps can choose.")),
-            UI.Text("It takes about two minutes. Nothing else on your PC is needed: no microphone, screen recording or other permissions.", 13, fg: UI.Secondary)
+            UI.Text("It takes about two minutes. Nothing else on your PC is needed: no microphone, screen recording or other permissions.", 13, color: UI.Secondary)
                 .With(t => t.TextAlignment = TextAlignment.Center),
             UI.Link("Read the user guide (PDF)", AppInfo.GuideUrl, 13).With(a => a.HorizontalAlignment = HorizontalAlignment.Center));
     }
@@ -160,7 +160,7 @@ internal sealed class SetupView : ContentControl
             Account.Kind.SignedIn => UI.Row(8, UI.Glyph("\uE73E", 16, UI.Green),
                 UI.Text(model.Account.Current.Text.Length > 0 ? "Signed in as " + model.Account.Current.Text + "." : "Signed in.",
                     15, FontWeights.SemiBold, UI.Green)),
-            Account.Kind.Blocked => UI.Row(8, UI.Glyph("\uE72E", 16, UI.Orange), UI.Text(model.Account.Current.Text, 14, fg: UI.Orange)),
+            Account.Kind.Blocked => UI.Row(8, UI.Glyph("\uE72E", 16, UI.Orange), UI.Text(model.Account.Current.Text, 14, color: UI.Orange)),
             Account.Kind.NeedsTerms => AccountViews.Terms(model, () => Go(2)),
             _ => UI.Panel(AccountViews.For(model, () => Go(2)) ?? new TextBlock(), 20),
         };
@@ -174,14 +174,14 @@ internal sealed class SetupView : ContentControl
         var header = Header("Your camera", "The app watches your signing through your camera.");
         UIElement body = model.CameraStarted
             ? UI.Row(16, UI.Glyph("\uE73E", 26, UI.Green),
-                UI.Stack(8, UI.Text("Your camera is on.", 15, FontWeights.SemiBold), UI.Text("Using " + model.WebcamName + ". You can choose another camera in Settings.", 13, fg: UI.Secondary)))
+                UI.Stack(8, UI.Text("Your camera is on.", 15, FontWeights.SemiBold), UI.Text("Using " + model.WebcamName + ". You can choose another camera in Settings.", 13, color: UI.Secondary)))
             : new Func<UIElement>(() =>
             {
                 Button? start = null;
                 // start is declared before assignment so the click handler can pass its own button
                 // to UI.Busy; after StartCamera completes the page is rebuilt and Refresh
                 // re-enables Continue. this.body names the field, not the local body.
-                start = UI.Button("Turn on camera", () => UI.Busy(start!, async () => { await model.StartCamera(); this.body.Content = CameraPage(); Refresh(); }), primary: true);
+                start = UI.Button("Turn on camera", () => UI.Busy(start!, async () => { await model.StartCamera(); this.body.Content = CameraPage(); Refresh(); }), accent: true);
                 var problem = model.CameraProblem;
                 return UI.Row(16, UI.Glyph(problem == null ? "\uE9AE" : "\uE7BA", 26, problem == null ? UI.Secondary : UI.Orange),
                     UI.Stack(8, UI.Text(problem ?? "Click Turn on camera.", 15, FontWeights.SemiBold),
@@ -189,7 +189,7 @@ internal sealed class SetupView : ContentControl
                         start));
             })();
         return UI.Stack(22, header, UI.Panel(body, 18),
-            UI.Text("Your video isn't recorded or sent anywhere. Only the movement of your hands, face and body goes to captions.example to be read as signs.", 13, fg: UI.Secondary));
+            UI.Text("Your video isn't recorded or sent anywhere. Only the movement of your hands, face and body goes to captions.example to be read as signs.", 13, color: UI.Secondary));
     }
 
     private UIElement CaptionCameraPage()
@@ -201,9 +201,9 @@ internal sealed class SetupView : ContentControl
         UIElement body = engine.IsOn
             ? UI.Row(16, UI.Glyph("\uE73E", 26, UI.Green),
                 UI.Stack(8, UI.Text("The caption camera is on.", 15, FontWeights.SemiBold),
-                    UI.Text("It appears as MelriTec in your video conversation apps while this app is open.", 13, fg: UI.Secondary)))
+                    UI.Text("It appears as MelriTec in your video conversation apps while this app is open.", 13, color: UI.Secondary)))
             : UI.Row(16, UI.Glyph("\uE7BA", 26, UI.Orange),
-                UI.Stack(8, UI.Text("The caption camera isn't on", 15, FontWeights.SemiBold), UI.Text(engine.Problem!, 13, fg: UI.Secondary)));
+                UI.Stack(8, UI.Text("The caption camera isn't on", 15, FontWeights.SemiBold), UI.Text(engine.Problem!, 13, color: UI.Secondary)));
         return UI.Stack(22, header, UI.Panel(body, 18));
     }
 
@@ -212,7 +212,7 @@ internal sealed class SetupView : ContentControl
         // The fixed 150-wide name column lines up the instructions across rows.
         UIElement AppRow(string app, string how) =>
             UI.Row(10, UI.Text(app, 14, FontWeights.SemiBold).With(t => t.Width = 150),
-                UI.Text(how, 14, fg: UI.Secondary));
+                UI.Text(how, 14, color: UI.Secondary));
 
         // Draws the step number centred in a 22-pixel circle, corner radius half the size, beside
         // text passed to UI.Rich, which the step texts use to mark button names with **.
@@ -233,6 +233,6 @@ internal sealed class SetupView : ContentControl
                 Step(1, "Keep MelriTec open during the conversation."),
                 Step(2, "Click **Start captions** when you're ready to sign."),
                 Step(3, "Change the caption colors, font and size any time in **Settings**.")),
-            UI.Text("Video conversation apps show your own video mirrored, so your captions read backwards to you there. The other person sees them the right way. Use the preview here, or the small caption window, to read your own captions.", 13, fg: UI.Secondary));
+            UI.Text("Video conversation apps show your own video mirrored, so your captions read backwards to you there. The other person sees them the right way. Use the preview here, or the small caption window, to read your own captions.", 13, color: UI.Secondary));
     }
 }

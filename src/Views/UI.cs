@@ -54,6 +54,13 @@ internal static class UI
         };
     }
 
+    /// <summary>Runs the action on the element and returns it, so an element can be set up inline.</summary>
+    public static T With<T>(this T element, Action<T> setup) where T : UIElement
+    {
+        setup(element);
+        return element;
+    }
+
     public static TextBlock Title(string text, double size = 22) =>
         Text(text, size, FontWeights.Bold);
 

@@ -61,7 +61,7 @@ internal static class UpdateView {
 				UI.Button("Skip this version", u.Skip),
 				null,
 				UI.Button("Later", u.AskLater),
-				UI.Button("Update", () => u.Download(), primary: true)),
+				UI.Button("Update", () => u.Download(), accent: true)),
 			Updates.Kind.Downloading => UI.Row(10,
 				null,
 				UI.Button("Hide", () => {
@@ -74,11 +74,11 @@ internal static class UpdateView {
 				UI.Button("Done", () => {
 					u.WindowOpen = false;
 					refresh();
-				}, primary: true)),
+				}, accent: true)),
 			Updates.Kind.Failed => UI.Row(10,
 				null,
 				UI.Button("Later", u.AskLater),
-				UI.Button("Try again", () => u.Download(), primary: true)),
+				UI.Button("Try again", () => u.Download(), accent: true)),
 			_ => (UIElement)new TextBlock()
 		};
 
