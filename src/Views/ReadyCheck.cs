@@ -20,7 +20,6 @@ internal sealed class ReadyCheck : ContentControl
         this.model = model;
         this.setup = setup;
         Width = 380;
-        Padding = new Thickness(18);
         Refresh();
     }
 
@@ -29,7 +28,7 @@ internal sealed class ReadyCheck : ContentControl
         var account = model.Account;
         var display = model.Display;
         var signedIn = account.Current.Kind is Account.Kind.SignedIn or Account.Kind.Free;
-        Content = UI.Stack(14,
+        var rows = UI.Stack(14,
             UI.Title("Ready check", 17),
             Row(signedIn, "Account", account.Current.Kind switch
             {
@@ -63,6 +62,8 @@ internal sealed class ReadyCheck : ContentControl
                     _ => "Connects when captions start.",
                 }),
             UI.Row(0, null, UI.Button("Set up again", setup)));
+        rows.Margin = new Thickness(18);
+        Content = rows;
     }
 
     /// <summary>A part and how it stands: working (true), waiting (null) or with a problem (false).</summary>
