@@ -6,7 +6,8 @@
  * instead of being mailed, and so is every text message the socket receives.
  *
  * Start: dotnet run --project stubs/server -- --urls http://127.0.0.1:5080
- * Options: --user NAME:PASSWORD (an approved account, repeatable), --minutes-limit N (caption
+ * Options: --user NAME:PASSWORD (an approved account that has yet to agree to the terms,
+ * repeatable), --minutes-limit N (caption
  * minutes each account is given; "none" for no limit; 600 if not given), --release FILE (a JSON
  * file {"version", "notes", "changes": [{"version", "added", "changed", "fixed", "removed"}],
  * "file"} offered as the latest release, "file" being the installer that download sends).
@@ -34,8 +35,7 @@ for (var i = 0; i + 1 < args.Length; i++)
     {
         case "--user":
             var user = args[i + 1].Split(':', 2);
-            accounts.Add(new User(user[0], $"{user[0]}@localhost", user[0], user.Length > 1 ? user[1] : "")
-                { Status = "approved", AgreedTerms = TermsVersion });
+            accounts.Add(new User(user[0], $"{user[0]}@localhost", user[0], user.Length > 1 ? user[1] : "") { Status = "approved" });
             break;
         case "--minutes-limit":
             minutesLimit = args[i + 1] == "none" ? null : double.Parse(args[i + 1], System.Globalization.CultureInfo.InvariantCulture);

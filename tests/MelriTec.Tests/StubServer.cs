@@ -60,11 +60,17 @@ public sealed class StubServer : IDisposable
         lock (lines) return lines.Where(l => l.Contains(text)).ToList();
     }
 
-    /// <summary>A session token for an account, signed in the way the app does.</summary>
+    /// <summary>A session token for an account that has agreed to the terms.</summary>
     public async Task<string> Login(string username, string password)
     {
         var reply = await http.PostAsJsonAsync(new Uri(Address, "api/app/login"), new { username, password });
-        return (await reply.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString()!;
+        var token = (await reply.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString()!;
+        using var agree = new HttpRequestMessage(HttpMethod.Post, new Uri(Address, "api/app/terms/agree"))
+        {
+            Headers = { Authorization = new("Bearer", token) }, Content = JsonContent.Create(new { version = "2026-1" }),
+        };
+        (await http.SendAsync(agree)).EnsureSuccessStatusCode();
+        return token;
     }
 
     /// <summary>A session token for a new account that hasn't verified its email address.</summary>
