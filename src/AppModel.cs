@@ -102,25 +102,19 @@ internal sealed class AppModel
             pipeline.SetText(full, committed);
             Post(() => { CaptionText = full; CommittedText = committed; });
         };
-        Engine.Signing += on => Post(() => { signing = on; ShowEngine(); });
-        Engine.Connection += ok => Post(() => { connected = ok; ShowEngine(); });
+        Engine.Signing += on => Post(() => signing = on);
+        Engine.Connection += ok => Post(() => connected = ok);
         Engine.Ready += () =>
         {
             Engine.SetAccepting(true);
-            Post(ShowEngine);
+            ui.BeginInvoke(Refresh);
         };
-        Engine.Exited += message => Post(() =>
-        {
-            Engine.Stop();
-            CaptionsActive = false;
-            failure = message;
-            ShowEngine();
-        });
+        Engine.Exited += message => Post(() => Stopped(message));
         Engine.Denied += (reason, message) => Post(() => Account.Denied(reason, message));
 
         Account.Changed += () => Post(() => { if (!Account.IsSignedIn) StopCaptions(); });
-        Account.Approved += () => Post(() => { });
-        Updates.Changed += () => Post(() => { });
+        Account.Approved += () => ui.BeginInvoke(Refresh);
+        Updates.Changed += () => ui.BeginInvoke(Refresh);
     }
 
     /// <summary>Checks for updates and the account and, once setup is done, starts the camera.</summary>
@@ -164,20 +158,15 @@ internal sealed class AppModel
         Busy = true;
         CaptionsActive = true;
         failure = null;
-        ShowEngine();
+        Refresh();
         try
         {
             await Task.Run(() => AppContainerProcess.AllowRead(Path.GetDirectoryName(TrackerExe)!));
             StartEngine(token);
         }
-        catch (Exception e)
-        {
-            Engine.Stop();
-            CaptionsActive = false;
-            failure = "Captions didn't start: " + e.Message;
-        }
+        catch (Exception e) { Stopped("Captions didn't start: " + e.Message); }
         Busy = false;
-        ShowEngine();
+        Refresh();
     }
 
     /// <summary>A new link, with the settings of the moment, for the engine; the engine stops
@@ -192,12 +181,20 @@ internal sealed class AppModel
             Settings.ShowOffensive, AppInfo.Version, AppInfo.WindowsVersion, TrackerModel));
     }
 
+    /// <summary>Captions stop because of what went wrong, which Status then shows.</summary>
+    private void Stopped(string why)
+    {
+        Engine.Stop();
+        CaptionsActive = false;
+        failure = why;
+    }
+
     public void StopCaptions()
     {
         if (!CaptionsActive || Busy) return;
         Engine.Stop();
         CaptionsActive = false;
-        ShowEngine();
+        Refresh();
     }
 
     public void ToggleCaptions()
@@ -235,13 +232,8 @@ internal sealed class AppModel
         Settings.Save();
         if (!CaptionsActive || Busy || Account.Token is not { } token) return;
         try { StartEngine(token); }
-        catch (Exception e)
-        {
-            Engine.Stop();
-            CaptionsActive = false;
-            failure = "Captions didn't start: " + e.Message;
-        }
-        ShowEngine();
+        catch (Exception e) { Stopped("Captions didn't start: " + e.Message); }
+        Refresh();
     }
 
     /// <summary>Stops the engine as the app quits, then the frames, then the caption camera.</summary>
@@ -253,7 +245,7 @@ internal sealed class AppModel
     }
 
     /// <summary>Works out the display from where captions stand, and tells the views.</summary>
-    private void ShowEngine()
+    private void Refresh()
     {
         Display = failure != null ? EngineDisplay.Offline
             : !CaptionsActive ? EngineDisplay.Off
@@ -298,6 +290,6 @@ internal sealed class AppModel
     private void Post(Action change) => ui.BeginInvoke(() =>
     {
         change();
-        Changed?.Invoke();
+        Refresh();
     });
 }
