@@ -16,6 +16,22 @@ public sealed class AccountTests(StubServer server)
     }
 
     [Fact]
+    public void ARefusalChoosesWhereTheAccountStands()
+    {
+        var account = new Account();
+        account.Denied("terms", "");
+        Assert.Equal(Account.Kind.NeedsTerms, account.Current.Kind);
+        account.Denied("unverified", "");
+        Assert.Equal(Account.Kind.Unverified, account.Current.Kind);
+        account.Denied("limit", "This account's captioning time is used up.");
+        Assert.Equal(new Account.State(Account.Kind.Blocked, "This account's captioning time is used up."), account.Current);
+        account.Denied("something else", "");
+        Assert.Equal(new Account.State(Account.Kind.Blocked, "Captions can't be used on this account right now."), account.Current);
+        account.Denied("signed_out", "Please sign in again.");
+        Assert.Equal(new Account.State(Account.Kind.SignedOut, "Please sign in again."), account.Current);
+    }
+
+    [Fact]
     public async Task RefusalsReturnTheServersError()
     {
         var account = new Account();
