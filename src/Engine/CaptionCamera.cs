@@ -1,8 +1,8 @@
 /*
  * Connects the app to the caption camera. It first creates a fixed-size shared frame file whose
  * header describes 1920x1080 frames. It then loads the camera DLL and calls its start export,
- * recording the outcome in State and Problem. Repair re-registers the DLL through an elevated
- * regsvr32. Dispose calls the stop export and releases the mapping under the lock used to create
+ * recording the outcome in State and Problem. WriteFrame puts each output frame into the file
+ * for the camera to take. Repair re-registers the DLL through an elevated regsvr32. Dispose calls the stop export and releases the mapping under the lock used to create
  * it.
  */
 using System.ComponentModel;
