@@ -34,7 +34,7 @@ internal static class GuideShots
         for (var page = 0; page < pages.Length; page++)
         {
             if (page == 1) model.Account.Stage(Account.Kind.SignedOut);
-            if (page == 2) model.Account.Stage(Account.Kind.SignedIn, "sam");
+            if (page == 2) model.Account.Stage(Account.Kind.SignedIn, "alex");
             if (page == 3) model.Camera.StageOn();
             window.Setup!.Go(page);
             await Shot(dir, $"setup-{page + 1}-{pages[page]}", window);
