@@ -76,7 +76,7 @@ internal sealed class AppModel
     public string CaptionText { get; private set; } = "";
     public string CommittedText { get; private set; } = "";
 
-    public bool CameraStarted { get; private set; }
+    public bool CameraStarted => WebcamName.Length > 0;
     /// <summary>Why the webcam didn't start, or null.</summary>
     public string? CameraProblem { get; private set; }
     public string WebcamName { get; private set; } = "";
@@ -147,7 +147,6 @@ internal sealed class AppModel
     private void CameraChanged()
     {
         WebcamName = pipeline.WebcamName;
-        CameraStarted = WebcamName.Length > 0;
         Changed?.Invoke();
     }
 
