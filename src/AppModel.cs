@@ -180,8 +180,8 @@ internal sealed class AppModel
             Settings.ShowOffensive, AppInfo.Version, AppInfo.WindowsVersion, TrackerModel));
     }
 
-    /// <summary>Captions stop because of what went wrong, which Status then shows.</summary>
-    private void Stopped(string why)
+    /// <summary>Captions stop, with what went wrong, if anything, for Status to show.</summary>
+    private void Stopped(string? why)
     {
         Engine.Stop();
         CaptionsActive = false;
@@ -191,8 +191,7 @@ internal sealed class AppModel
     public void StopCaptions()
     {
         if (!CaptionsActive || Busy) return;
-        Engine.Stop();
-        CaptionsActive = false;
+        Stopped(null);
         Refresh();
     }
 
