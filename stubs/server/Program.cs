@@ -83,10 +83,10 @@ app.MapPost("/api/app/signup", async (HttpRequest request) =>
     {
         var error = name.Length == 0 || username.Length == 0 ? "Fill in your name and a username."
             : !email.Contains('@') ? "That email address doesn't look right."
-            : password.Length < 8 ? "Use a password of at least 8 characters."
-            : !(body.TryGetProperty("agree", out var agree) && agree.ValueKind == JsonValueKind.True) ? "Agree to the Terms of Use to sign up."
-            : Find(username) is not null || Find(email) is not null ? "There's already an account with that username or email."
-            : null;
+            : Weak(password) ?? (
+                !(body.TryGetProperty("agree", out var agree) && agree.ValueKind == JsonValueKind.True) ? "Agree to the Terms of Use to sign up."
+                : Find(username) is not null || Find(email) is not null ? "There's already an account with that username or email."
+                : null);
         if (error is not null) return Results.Json(new { ok = false, error });
         var user = new User(name, email, username, password) { AgreedTerms = TermsVersion };
         accounts.Add(user);
@@ -140,8 +140,7 @@ app.MapPost("/api/app/password/reset", async (HttpRequest request) =>
     {
         if (Find(Str(body, "login")) is not { ResetCode: { } code } user || code != Str(body, "code"))
             return Results.Json(new { ok = false, error = "That code isn't right." });
-        if (Str(body, "password").Length < 8)
-            return Results.Json(new { ok = false, error = "Use a password of at least 8 characters." });
+        if (Weak(Str(body, "password")) is { } weak) return Results.Json(new { ok = false, error = weak });
         user.Password = Str(body, "password");
         user.ResetCode = null;
         // The old sessions end with the old password.
@@ -157,7 +156,7 @@ app.MapPost("/api/app/password/change", async (HttpRequest request) =>
     {
         if (Session(request) is not { } user) return SignedOut();
         if (user.Password != Str(body, "current")) return Results.Json(new { ok = false, error = "Your current password isn't right." });
-        if (Str(body, "password").Length < 8) return Results.Json(new { ok = false, error = "Use a password of at least 8 characters." });
+        if (Weak(Str(body, "password")) is { } weak) return Results.Json(new { ok = false, error = weak });
         user.Password = Str(body, "password");
         return Results.Json(new { ok = true });
     }
@@ -242,6 +241,9 @@ static string Token(HttpRequest request) =>
 
 static IResult SignedOut() =>
     Results.Json(new { ok = false, reason = "signed_out", error = "Please sign in again." }, statusCode: 401);
+
+// What is wrong with a new password, or null.
+static string? Weak(string password) => password.Length < 8 ? "Use a password of at least 8 characters." : null;
 
 static string NewCode() => RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
 
