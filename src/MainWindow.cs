@@ -441,7 +441,7 @@ internal sealed class MainWindow : Window
             {
                 Cover("update", Views.UpdateView.Card(model, Refresh));
             }
-            else Views.UpdateView.Refresh(overlay);
+            else Views.UpdateView.Refresh(overlay, Refresh);
             return;
         }
         // Nothing is needed, so the overlay is emptied and the hotkeys work again.

@@ -172,8 +172,12 @@ public sealed class CaptionCamera : IDisposable
         lock (gate)
         {
             if (view == null) return;
+            // Odd while the pixels are written, even once they are whole; the barriers keep the
+            // camera's process from seeing either sequence out of order with the pixels.
             view.Write(16, ++sequence);
+            Interlocked.MemoryBarrier();
             view.WriteArray(Header, bgra, 0, bgra.Length);
+            Interlocked.MemoryBarrier();
             view.Write(16, ++sequence);
         }
     }

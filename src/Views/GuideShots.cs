@@ -25,7 +25,6 @@ internal static class GuideShots
     public static async Task Run(string dir, AppModel model, MainWindow window)
     {
         WebcamCapture.Staged = [("guide-camera", "Integrated Camera")];
-        Settings.Current.Onboarded = true;
 
         // Setup, page by page: signed out on the account page, then signed in with the caption
         // camera on for the pages after it.

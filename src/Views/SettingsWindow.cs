@@ -39,7 +39,7 @@ sealed class SettingsWindow : Window
     }
 
     readonly AppModel model;
-    readonly TabControl tabs = new() { Margin = new Thickness(16) };
+    readonly TabControl tabs = new() { Margin = new Thickness(16), Background = Brushes.Transparent };
     readonly TabItem accountTab, updatesTab;
     /// <summary>
     /// The account state the Account tab was last built from; Refresh compares the model against it
@@ -51,6 +51,9 @@ sealed class SettingsWindow : Window
     /// Updates tab, as long as no state has that value.
     /// </summary>
     Updates.Kind shownUpdate = (Updates.Kind)(-1);
+    /// <summary>When the Updates tab was last built, as of its last check; a check that finds
+    /// nothing newer changes only this.</summary>
+    DateTime? shownChecked;
 
     SettingsWindow(AppModel model)
     {
@@ -91,9 +94,10 @@ sealed class SettingsWindow : Window
         if (model.Account.Current != shownAccount) { shownAccount = model.Account.Current; accountTab.Content = Scroll(AccountSettings()); }
         // While downloading, the state stays the same across many Changed events, so the tab is
         // rebuilt on each of them anyway to keep the progress current.
-        if (model.Updates.State != shownUpdate || model.Updates.State == Updates.Kind.Downloading)
+        if (model.Updates.State != shownUpdate || model.Updates.LastChecked != shownChecked || model.Updates.State == Updates.Kind.Downloading)
         {
             shownUpdate = model.Updates.State;
+            shownChecked = model.Updates.LastChecked;
             updatesTab.Content = Scroll(UpdateSettings());
         }
         // The dot marks a pending notice on the tab header, so the user sees it without opening

@@ -24,12 +24,12 @@ internal static class UpdateView {
 	}
 
 	/// <summary>Rebuild just the popup card.</summary>
-	public static void Refresh(Grid overlay) {
+	public static void Refresh(Grid overlay, Action refresh) {
 		var host = FindHost(overlay);
-		// Rebuilds driven from here get a no-op refresh, so their Hide and Done buttons only clear
-		// WindowOpen.
+		// Rebuilds driven from here take the window's refresh as Card does, so their Hide and Done
+		// buttons close the card.
 		if (host?.Tag is AppModel model)
-			Build(host, model, () => { });
+			Build(host, model, refresh);
 	}
 
 	private static ContentControl? FindHost(DependencyObject root) {
