@@ -215,6 +215,8 @@ internal sealed class Account {
             case "pending": Set(Kind.Pending); break;
             default: Set(Bool(body, "needs_terms") ? Kind.NeedsTerms : Kind.SignedIn, name); break;
         }
+        // A signed-in account asks once through Restore for its minutes, as Verify does.
+        if (IsSignedIn) await Restore();
         return null;
     }
 
@@ -341,6 +343,7 @@ internal sealed class Account {
             return Str(body, "error") is { Length: > 0 } error ? error : "That didn't work. Please try again.";
         }
         Set(Kind.SignedIn, Str(body, "username") is { Length: > 0 } name ? name : Username);
+        await Restore();
         return null;
     }
 

@@ -30,7 +30,7 @@ internal sealed class ReadyCheck : ContentControl
         var signedIn = account.Current.Kind is Account.Kind.SignedIn or Account.Kind.Free;
         var rows = UI.Stack(14,
             UI.Title("Ready check", 17),
-            Row(signedIn, "Account", account.Current.Kind switch
+            Row(account.Current.Kind is Account.Kind.Checking or Account.Kind.Pending ? null : signedIn, "Account", account.Current.Kind switch
             {
                 _ when signedIn => account.Current.Text.Length > 0 ? "Signed in as " + account.Current.Text + "." : "Signed in.",
                 Account.Kind.Checking => "Checking your account…",

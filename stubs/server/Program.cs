@@ -184,7 +184,7 @@ app.MapGet("/api/app/account", (HttpRequest request) =>
         if (Session(request) is not { } user) return SignedOut();
         // A verified account is approved at the account check after the one that found it pending.
         if (user.Status == "pending" && user.PendingChecks++ > 0) user.Status = "approved";
-        if (Refusal(user) is { } reason) return Results.Json(new { reason }, statusCode: 403);
+        if (Refusal(user) is { } reason) return Results.Json(new { reason, error = RefusalText(reason) }, statusCode: 403);
         var reply = new JsonObject
         {
             ["username"] = user.Username, ["minutes_limit"] = minutesLimit, ["minutes_used"] = Math.Round(user.MinutesUsed, 2),
@@ -274,6 +274,10 @@ string? Refusal(User user) =>
     : user.MinutesUsed >= minutesLimit ? "limit"
     : null;
 
+// The words for a refusal, the same on the account check and the recognition socket.
+string RefusalText(string reason) =>
+    reason == "limit" ? "This account's captioning time is used up." : "Captions can't be used on this account right now.";
+
 // -- The stand-in recognizer ------------------------------------------------
 
 // Reads the link's commands and tracker results and answers with text made from them: each result
@@ -308,7 +312,7 @@ async Task Recognize(WebSocket socket, User user, CancellationToken cancel)
         await Send(new
         {
             type = "denied", reason,
-            message = reason == "limit" ? "This account's captioning time is used up." : "Captions can't be used on this account right now.",
+            message = RefusalText(reason),
         });
         await socket.CloseAsync(WebSocketCloseStatus.PolicyViolation, reason, cancel);
         return true;
