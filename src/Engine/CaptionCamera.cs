@@ -2,7 +2,8 @@
  * Connects the app to the caption camera. It first creates a fixed-size shared frame file whose
  * header describes 1920x1080 frames. It then loads the camera DLL and calls its start export,
  * recording the outcome in State and Problem. WriteFrame puts each output frame into the file
- * for the camera to take. Repair re-registers the DLL through an elevated regsvr32. Dispose calls the stop export and releases the mapping under the lock used to create
+ * for the camera to take. Repair re-registers the DLL through an elevated
+ * regsvr32. Dispose calls the stop export and releases the mapping under the lock used to create
  * it.
  */
 using System.ComponentModel;
@@ -172,8 +173,8 @@ public sealed class CaptionCamera : IDisposable
         lock (gate)
         {
             if (view == null) return;
-            // Odd while the pixels are written, even once they are whole; the barriers keep the
-            // camera's process from seeing either sequence out of order with the pixels.
+            // The barriers keep the camera's process from seeing either sequence out of order
+            // with the pixels.
             view.Write(16, ++sequence);
             Interlocked.MemoryBarrier();
             view.WriteArray(Header, bgra, 0, bgra.Length);
