@@ -306,21 +306,7 @@ public sealed class RecognitionLink
         });
 
         bool wanted;
-        string hello;
-        lock (gate)
-        {
-            // Words carry over across the reconnect.
-            carry = Join(carry, done, current);
-            done = current = "";
-            // wanted is read in the same lock that publishes the new box. A SetActive racing this
-            // either changed active before, and is replayed as start below, or posts into the new
-            // box. Worked carry: "a", done "b", current "c" become carry "a b c".
-            wanted = active;
-            outbox = box;
-        }
-
-        // Queued first, so the server always hears this before anything else.
-        hello = JsonSerializer.Serialize(new Dictionary<string, object>
+        var hello = JsonSerializer.Serialize(new Dictionary<string, object>
         {
             ["cmd"] = "hello",
             ["show_offensive"] = showOffensive,
@@ -330,11 +316,26 @@ public sealed class RecognitionLink
             ["model"] = model,
         });
 
-        box.Writer.TryWrite((WebSocketMessageType.Text, Encoding.UTF8.GetBytes(hello)));
-
-        if (wanted)
+        lock (gate)
         {
-            box.Writer.TryWrite((WebSocketMessageType.Text, Encoding.UTF8.GetBytes("{\"cmd\": \"start\"}")));
+            // Words carry over across the reconnect.
+            carry = Join(carry, done, current);
+            done = current = "";
+            // wanted is read in the same lock that publishes the new box. A SetActive racing this
+            // either changed active before, and is replayed as start below, or posts into the new
+            // box. Worked carry: "a", done "b", current "c" become carry "a b c".
+            wanted = active;
+
+            // Queued before the box is published, so the server always hears this before anything
+            // else.
+            box.Writer.TryWrite((WebSocketMessageType.Text, Encoding.UTF8.GetBytes(hello)));
+
+            if (wanted)
+            {
+                box.Writer.TryWrite((WebSocketMessageType.Text, Encoding.UTF8.GetBytes("{\"cmd\": \"start\"}")));
+            }
+
+            outbox = box;
         }
 
         Connection?.Invoke(true);
@@ -410,17 +411,21 @@ public sealed class RecognitionLink
 
     private void Handle(string text)
     {
-        JsonElement obj;
+        JsonDocument document;
         try
         {
             // Malformed JSON is ignored. Missing or non-string fields read as empty, flags read as
             // false unless they are true, and unknown types do nothing.
-            obj = JsonDocument.Parse(text).RootElement;
+            document = JsonDocument.Parse(text);
         }
         catch (JsonException)
         {
             return;
         }
+
+        // Disposed once the message is handled, which returns its pooled buffers.
+        using var _ = document;
+        var obj = document.RootElement;
 
         string Str(string field) =>
             obj.TryGetProperty(field, out var v) && v.ValueKind == JsonValueKind.String

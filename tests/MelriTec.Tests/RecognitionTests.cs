@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text.Json;
 using MelriTec.Engine;
 
@@ -108,5 +109,36 @@ public sealed class RecognitionTests(StubServer server)
         await StubServer.Eventually(() => watched.Denials.Count == 1, "the refusal");
         Assert.Equal("signed_out", watched.Denials[0].Reason);
         Assert.Equal(0, watched.Connected);
+    }
+
+    [Fact]
+    public async Task TheHelloGoesFirst_EvenWithCommandsPostedWhileTheLinkConnects()
+    {
+        var token = await server.Login("dee", "secret-dee");
+        // Round 0 posts nothing and only warms the link up. In the others, another thread ends a
+        // sentence every 200 µs until the link is connected: far more often than the tracker sends
+        // results, yet too seldom to fill the outbox before the hello goes out.
+        for (var round = 0; round < 15; round++)
+        {
+            var watched = new Watched(server.Socket, token);
+            var racing = round > 0;
+            var posting = new Thread(() =>
+            {
+                while (racing && watched.Connected == 0)
+                {
+                    watched.Link.End();
+                    var due = Stopwatch.GetTimestamp() + Stopwatch.Frequency / 5_000;
+                    while (Stopwatch.GetTimestamp() < due) { }
+                }
+            }) { IsBackground = true };
+            posting.Start();
+            watched.Link.Start();
+            await StubServer.Eventually(() => watched.Connected == 1, "the connection");
+            posting.Join();
+            watched.Link.Stop();
+            await StubServer.Eventually(() => server.Printed("recognize dee: closed").Count == round + 1, "the close");
+            var lines = server.Printed("recognize dee: ");
+            Assert.Contains("\"hello\"", lines[lines.FindLastIndex(line => line.EndsWith(": connected")) + 1]);
+        }
     }
 }

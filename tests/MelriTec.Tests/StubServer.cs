@@ -36,7 +36,7 @@ public sealed class StubServer : IDisposable
         {
             StartInfo = new ProcessStartInfo("dotnet")
             {
-                ArgumentList = { dll, "--urls", "http://127.0.0.1:0", "--user", "ada:secret-ada", "--user", "bea:secret-bea" },
+                ArgumentList = { dll, "--urls", "http://127.0.0.1:0", "--user", "ada:secret-ada", "--user", "bea:secret-bea", "--user", "dee:secret-dee" },
                 RedirectStandardOutput = true, UseShellExecute = false,
             },
         };
