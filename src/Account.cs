@@ -144,7 +144,8 @@ internal sealed class Account {
     /// stands. No session: <see cref="Kind.SignedOut"/>. Otherwise the
     /// server's answer: signed in, or whatever <see cref="Denied"/> makes of
     /// its refusal. With no internet it goes on believing the session,
-    /// <see cref="Kind.SignedIn"/>.</summary>
+    /// <see cref="Kind.SignedIn"/>, when still checking or signed in; any
+    /// other state stays as it was.</summary>
     public async Task Restore() {
         // The token is read once, so the whole check uses the same session.
         var token = Token;
@@ -175,8 +176,9 @@ internal sealed class Account {
             Denied(reason is { Length: > 0 } ? reason : "signed_out", Str(body, "error"));
         } catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) {
             // Only transport failures and timeouts land here; the last known username stands in,
-            // because the server couldn't be asked.
-            Set(Kind.SignedIn, Username);
+            // because the server couldn't be asked. A pending, blocked, unverified or terms state
+            // stays, so the approval poller keeps waiting.
+            if (Current.Kind is Kind.Checking or Kind.SignedIn) Set(Kind.SignedIn, Username);
         }
     }
 
@@ -254,9 +256,9 @@ internal sealed class Account {
             // is now SignedOut.
             if (Str(body, "reason") == "signed_out") { SignOut(); return null; }
             return Str(body, "error") is { Length: > 0 } error ? error : "That didn't work. Please try again."; }
-        // An approved account goes through Restore to load its name and minutes; any other outcome
-        // becomes Pending, which starts the poller.
-        if (Str(body, "status") == "approved") await Restore(); else Set(Kind.Pending);
+        // An approved account is signed in, then goes through Restore to load its name and minutes;
+        // any other outcome becomes Pending, which starts the poller.
+        if (Str(body, "status") == "approved") { Set(Kind.SignedIn, Username); await Restore(); } else Set(Kind.Pending);
         return null;
     }
 
