@@ -238,12 +238,15 @@ public sealed class AppContainerProcess : IDisposable {
 		// Holds exactly the three child ends in stdin, stdout, stderr order; the handle-list loop
 		// reads indices 0 to 2 from it, so its count and order must stay in step with that loop.
 		var handlesToClose = new List<IntPtr>();
+		// Our own ends, closed only when the launch fails; otherwise the returned streams own them.
+		var ourEnds = new List<IntPtr>();
 		try {
 			// Our end is non-inheritable; the child's end is, and goes on the handle list.
 			var (childStdinRead, ourStdinWrite) = Pipe(childReads: true);
 			var (ourStdoutRead, childStdoutWrite) = Pipe(childReads: false);
 			var (ourStderrRead, childStderrWrite) = Pipe(childReads: false);
 			handlesToClose.AddRange([childStdinRead, childStdoutWrite, childStderrWrite]);
+			ourEnds.AddRange([ourStdinWrite, ourStdoutRead, ourStderrRead]);
 
 			var size = IntPtr.Zero;
 			// The first call has no buffer and only reports the size needed for two attributes;
@@ -320,6 +323,11 @@ public sealed class AppContainerProcess : IDisposable {
 				new FileStream(new SafeFileHandle(ourStdinWrite, true), FileAccess.Write, 0),
 				new FileStream(new SafeFileHandle(ourStdoutRead, true), FileAccess.Read, 0),
 				new FileStream(new SafeFileHandle(ourStderrRead, true), FileAccess.Read, 0));
+		}
+		catch {
+			foreach (var h in ourEnds)
+				CloseHandle(h);
+			throw;
 		}
 		finally {
 			// The parent must drop its copies of the child's ends, or reads from stdout would

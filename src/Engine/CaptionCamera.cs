@@ -148,6 +148,8 @@ public sealed class CaptionCamera : IDisposable
         if (stream.Length != size) stream.SetLength(size);
         lock (gate)
         {
+            // A mapping left from an earlier attempt goes first, with the stream it owns.
+            view?.Dispose(); file?.Dispose();
             // With leaveOpen false, the mapping owns the stream and closes it when disposed.
             file = MemoryMappedFile.CreateFromFile(stream, null, size, MemoryMappedFileAccess.ReadWrite, HandleInheritability.None, false);
             view = file.CreateViewAccessor(0, size, MemoryMappedFileAccess.ReadWrite);

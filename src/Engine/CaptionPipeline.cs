@@ -86,6 +86,12 @@ public sealed class CaptionPipeline
         try
         {
             await capture.Start(cameraId);
+            // A Stop during the startup found no webcam to let go, so this one is let go here.
+            if (!running)
+            {
+                await capture.DisposeAsync();
+                return;
+            }
             webcam = capture;
         }
         catch (Exception e)

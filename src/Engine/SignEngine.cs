@@ -82,8 +82,10 @@ public sealed class SignEngine
         Task.Run(() =>
         {
             // The log is overwritten at each start and flushed line by line, so it stays current
-            // while the tracker runs.
-            using var log = new StreamWriter(LogFile, append: false) { AutoFlush = true };
+            // while the tracker runs. It is shared for writing, because the last tracker's reader
+            // may still hold it open for a few seconds after a new start.
+            using var log = new StreamWriter(
+                new FileStream(LogFile, FileMode.Create, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true };
             using var errors = new StreamReader(p.StandardError);
             while (errors.ReadLine() is { } line)
             {
@@ -321,8 +323,24 @@ public sealed class SignEngine
                 case "ready":
                     if (!obj.TryGetProperty("sandboxed", out var sandboxed) || sandboxed.ValueKind != JsonValueKind.True)
                     {
-                        // It should have refused on its own. It didn't, so it goes.
+                        // It should have refused on its own. It didn't, so it goes, and it is no
+                        // longer the tracker; unless Stop has taken it, its handle is let go here.
                         p.Kill();
+                        bool current;
+                        lock (gate)
+                        {
+                            current = tracker == p;
+                            if (current)
+                            {
+                                tracker = null;
+                            }
+                        }
+
+                        if (current)
+                        {
+                            p.Dispose();
+                        }
+
                         Exited?.Invoke("The tracker wasn't sandboxed, so it was stopped.");
                         return;
                     }
@@ -375,6 +393,8 @@ public sealed class SignEngine
         if (abnormal)
         {
             Exited?.Invoke($"The tracker stopped (exit {p.ExitCode}). Details: {LogFile}");
+            // Stop can no longer see this process, so its handle is let go here.
+            p.Dispose();
         }
     }
 }
