@@ -126,6 +126,9 @@ internal sealed class MainWindow : Window
             VerticalOffset = 6,
         };
         pill.Click += (_, _) => ToggleReadyCheck();
+        // While the popup is open, a click on the pill only closes it; the pill would open it again.
+        readyPopup.Opened += (_, _) => pill.IsHitTestVisible = false;
+        readyPopup.Closed += (_, _) => pill.IsHitTestVisible = true;
         accountBadge = new Button { Background = Brushes.Transparent, BorderThickness = new Thickness(0),
             Padding = new Thickness(6, 4, 6, 4) };
         // A fresh menu is built on each click, so the time-left line reflects the account at that

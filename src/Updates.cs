@@ -155,7 +155,9 @@ internal sealed class Updates
             DownloadedFile = dest;
             State = Kind.Downloaded;
             Changed?.Invoke();
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(dest) { UseShellExecute = true });
+            // Declining the elevation prompt throws; the installer stays downloaded, to open again.
+            try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(dest) { UseShellExecute = true }); }
+            catch (System.ComponentModel.Win32Exception) { }
         }
         catch (Exception e)
         {

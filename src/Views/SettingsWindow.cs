@@ -249,6 +249,10 @@ sealed class SettingsWindow : Window
             // Rebuilding also replaces this slider, so after release the new one starts from the
             // stored size.
             size.PreviewMouseUp += (_, _) => render();
+            // The arrow keys move one step a press, so the sample follows each; the slider stays,
+            // and keeps the keyboard.
+            var sample = new ContentControl { Content = Sample(style) };
+            size.PreviewKeyUp += (_, _) => sample.Content = Sample(model.Settings.Style);
             var samples = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
             foreach (var (name, text, bg) in Presets)
             {
@@ -264,7 +268,7 @@ sealed class SettingsWindow : Window
                 samples.Children.Add(swatch);
             }
             host.Content = UI.Stack(22,
-                UI.Stack(8, Sample(style),
+                UI.Stack(8, sample,
                     UI.Text("This is how the other person sees your captions. Gray words are still being read; they turn solid when the sentence is done.", 12, color: UI.Secondary)),
                 Section("Text",
                     Labeled("Font", fonts),
