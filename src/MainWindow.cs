@@ -164,8 +164,8 @@ internal sealed class MainWindow : Window
                 Stretch = Stretch.Uniform,
                 Child = new Grid
                 {
-                    Width = 1920, Height = 1080,
-                    Children = { new Border { Width = 1920, Height = 1080, Child = viewfinder } },
+                    Width = Engine.Layout.FrameWidth, Height = Engine.Layout.FrameHeight,
+                    Children = { new Border { Width = Engine.Layout.FrameWidth, Height = Engine.Layout.FrameHeight, Child = viewfinder } },
                 },
             },
         };

@@ -80,7 +80,7 @@ public sealed class CaptionBar
         // For "hello big world" with committed "hello big" (9), hello ends at 5 and big at 9, so
         // both are done, while world ends at 15 and stays pending.
         var committedLength = text.StartsWith(committed, StringComparison.Ordinal) ? committed.Length : 0;
-        var availableWidth = Layout.Bar.Width - 40;
+        var availableWidth = Layout.Bar.Width - 2 * Layout.PaddingX;
         var result = new List<Line>();
         var current = new List<Word>();
         double width = 0;
@@ -129,7 +129,7 @@ public sealed class CaptionBar
                 // bar are skipped.
                 var y = (row + shift) * lineHeight + (lineHeight - heightOfLine) / 2;
                 if (y > height || y < -lineHeight) continue;
-                double x = 20;
+                var x = Layout.PaddingX;
                 foreach (var word in lines[row].Words)
                 {
                     var formatted = new FormattedText(word.Text, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, Style.FontSize, word.Done ? textBrush : pendingBrush, dpi);

@@ -143,7 +143,7 @@ public sealed class CaptionCamera : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(FramesPath)!);
         // 64 header bytes plus 1920 * 1080 * 4 pixel bytes, 8,294,464 bytes in all; an existing
         // file of another size is resized.
-        long size = Header + 1920 * 1080 * 4;
+        long size = Header + FrameComposer.Width * FrameComposer.Height * 4;
         var stream = new FileStream(FramesPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete);
         if (stream.Length != size) stream.SetLength(size);
         lock (gate)
@@ -156,9 +156,9 @@ public sealed class CaptionCamera : IDisposable
             // Header: magic at 0, width at 4, height at 8, row stride at 12 (1920 * 4 = 7680), and
             // a 64-bit sequence at 16.
             view.Write(0, Magic);
-            view.Write(4, 1920u);
-            view.Write(8, 1080u);
-            view.Write(12, 7680u);
+            view.Write(4, (uint)FrameComposer.Width);
+            view.Write(8, (uint)FrameComposer.Height);
+            view.Write(12, (uint)FrameComposer.Stride);
             // Resumes from the sequence already in the file, with its lowest bit cleared, instead
             // of restarting at zero.
             sequence = view.ReadUInt64(16) & ~1UL;

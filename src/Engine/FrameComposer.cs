@@ -15,7 +15,7 @@ public sealed class FrameComposer
     /// <summary>
     /// Stride is bytes per row, 1920 * 4 = 7680.
     /// </summary>
-    public const int Width = 1920, Height = 1080, Stride = Width * 4;
+    public const int Width = Layout.FrameWidth, Height = Layout.FrameHeight, Stride = Width * 4;
 
     /// <summary>The frame, BGRA top-down.</summary>
     public byte[] Canvas { get; } = new byte[Width * Height * 4];

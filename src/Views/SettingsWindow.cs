@@ -237,7 +237,7 @@ sealed class SettingsWindow : Window
             sizeLabel.TextAlignment = TextAlignment.Right;
             // Snapping to ticks keeps sizes on even points from 36 to 96, so dragging to 47.3
             // stores 48.
-            var size = new Slider { Minimum = 36, Maximum = 96, Value = style.FontSize, TickFrequency = 2, IsSnapToTickEnabled = true, Width = 300 };
+            var size = new Slider { Minimum = CaptionStyle.MinSize, Maximum = CaptionStyle.MaxSize, Value = style.FontSize, TickFrequency = 2, IsSnapToTickEnabled = true, Width = 300 };
             size.ValueChanged += (_, e) =>
             {
                 // Reads the model's style rather than the one captured by render, because several
