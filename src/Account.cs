@@ -164,7 +164,7 @@ internal sealed class Account {
                 Settings.Current.Save();
                 // A missing or non-numeric minutes_limit, JSON null included, means no limit; a
                 // missing minutes_used counts as 0.
-                MinutesLimit = body.TryGetProperty("minutes_limit", out var lim) && lim.ValueKind == JsonValueKind.Number ? lim.GetDouble() : (double?)null;
+                MinutesLimit = body.TryGetProperty("minutes_limit", out var lim) && lim.ValueKind == JsonValueKind.Number ? lim.GetDouble() : null;
                 MinutesUsed = body.TryGetProperty("minutes_used", out var used) && used.ValueKind == JsonValueKind.Number ? used.GetDouble() : 0;
                 Set(Kind.SignedIn, name);
                 Changed?.Invoke();

@@ -176,9 +176,8 @@ public sealed class CaptionBar
             Render(visible, 0);
             return;
         }
-        var unit = 1.0;
         var elapsed = Stopwatch.GetElapsedTime(scrollStart).TotalSeconds;
-        var progress = Math.Min(unit, elapsed / ScrollDuration);
+        var progress = Math.Min(1, elapsed / ScrollDuration);
         // Cubic ease-out: at half the time (0.5) it has covered 0.875 of the distance.
         var eased = 1 - Math.Pow(1 - progress, 3);
         var shift = scrollLines.Count;
@@ -186,7 +185,7 @@ public sealed class CaptionBar
         // The offset runs from 0 to -shift. With one scrolled line, A starts in row 0 and ends a
         // full row above the bar.
         Render(lines, shift * (1 - eased) - shift);
-        if (progress >= unit)
+        if (progress >= 1)
         {
             scrollStart = 0;
             scrollLines = [];

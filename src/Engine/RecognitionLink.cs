@@ -228,7 +228,6 @@ public sealed class RecognitionLink
                 socket = ws;
             }
 
-            HttpStatusCode refused;
             try
             {
                 // The connect gets at most 15 seconds, or less if Stop's cancel fires first.
@@ -240,8 +239,7 @@ public sealed class RecognitionLink
             {
                 // The status code is available because CollectHttpResponseDetails is set; when no
                 // response was received, it is not 401 or 403, so the loop retries.
-                refused = ws.HttpStatusCode;
-                if (refused is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+                if (ws.HttpStatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
                 {
                     // This is sign-in's to fix.
                     lock (gate) { stopped = true; }
@@ -305,7 +303,6 @@ public sealed class RecognitionLink
             SingleReader = true,
         });
 
-        bool wanted;
         var hello = JsonSerializer.Serialize(new Dictionary<string, object>
         {
             ["cmd"] = "hello",
@@ -318,19 +315,19 @@ public sealed class RecognitionLink
 
         lock (gate)
         {
-            // Words carry over across the reconnect.
+            // Words carry over across the reconnect. Worked carry: "a", done "b", current "c" become
+            // carry "a b c".
             carry = Join(carry, done, current);
             done = current = "";
-            // wanted is read in the same lock that publishes the new box. A SetActive racing this
-            // either changed active before, and is replayed as start below, or posts into the new
-            // box. Worked carry: "a", done "b", current "c" become carry "a b c".
-            wanted = active;
 
             // Queued before the box is published, so the server always hears this before anything
             // else.
             box.Writer.TryWrite((WebSocketMessageType.Text, Encoding.UTF8.GetBytes(hello)));
 
-            if (wanted)
+            // active is read in the same lock that publishes the new box. A SetActive racing this
+            // either changed active before, and is replayed as start here, or posts into the new
+            // box.
+            if (active)
             {
                 box.Writer.TryWrite((WebSocketMessageType.Text, Encoding.UTF8.GetBytes("{\"cmd\": \"start\"}")));
             }

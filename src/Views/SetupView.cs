@@ -203,7 +203,7 @@ internal sealed class SetupView : ContentControl
                 UI.Stack(8, UI.Text("The caption camera is on.", 15, FontWeights.SemiBold),
                     UI.Text("It appears as MelriTec in your video conversation apps while this app is open.", 13, color: UI.Secondary)))
             : UI.Row(16, UI.Glyph("\uE7BA", 26, UI.Orange),
-                UI.Stack(8, UI.Text("The caption camera isn't on", 15, FontWeights.SemiBold), UI.Text(engine.Problem!, 13, color: UI.Secondary)));
+                UI.Stack(8, UI.Text("The caption camera isn't on", 15, FontWeights.SemiBold), UI.Text(engine.Problem, 13, color: UI.Secondary)));
         return UI.Stack(22, header, UI.Panel(body, 18));
     }
 

@@ -102,7 +102,7 @@ internal static class UpdateView {
 			new ProgressBar { Value = u.Progress * 100, Height = 6 }),
 		Updates.Kind.Downloaded => UI.Text("It's in your Downloads folder and open. Follow the installer to replace this version, then open the app again.", 13, wrap: true),
 		Updates.Kind.Failed => UI.Text(u.Error ?? "The download didn't work.", 13, wrap: true, color: UI.Orange),
-		_ => (UIElement?)null
+		_ => null
 	};
 
 	/// <summary>Everything between the version already installed and this one,
