@@ -257,9 +257,9 @@ public sealed class AppContainerProcess : IDisposable {
 				throw new Win32Exception();
 
 			// First attribute: run as this container, with no capabilities at all.
-			var security2 = new SECURITY_CAPABILITIES { AppContainerSid = sid };
+			var capabilities = new SECURITY_CAPABILITIES { AppContainerSid = sid };
 			security = Marshal.AllocHGlobal(Marshal.SizeOf<SECURITY_CAPABILITIES>());
-			Marshal.StructureToPtr(security2, security, false);
+			Marshal.StructureToPtr(capabilities, security, false);
 			if (!UpdateProcThreadAttribute(list, 0, PROC_THREAD_ATTRIBUTE_SECURITY_CAPABILITIES,
 					security, Marshal.SizeOf<SECURITY_CAPABILITIES>(), IntPtr.Zero, IntPtr.Zero))
 				throw new Win32Exception();

@@ -63,7 +63,7 @@ public sealed class CaptionBar
         if (widths.TryGetValue(s, out var w)) return w;
         // Using the width with trailing whitespace matters for the single-space measurement, whose
         // plain Width would be zero.
-        w = new FormattedText(s, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, Style.FontSize, Brushes.White, dpi).WidthIncludingTrailingWhitespace;
+        w = new FormattedText(s, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, Style.FontSize, Brushes.White, pixelsPerDip).WidthIncludingTrailingWhitespace;
         if (widths.Count > 5000) widths.Clear();
         widths[s] = w;
         return w;
@@ -132,7 +132,7 @@ public sealed class CaptionBar
                 var x = Layout.PaddingX;
                 foreach (var word in lines[row].Words)
                 {
-                    var formatted = new FormattedText(word.Text, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, Style.FontSize, word.Done ? textBrush : pendingBrush, dpi);
+                    var formatted = new FormattedText(word.Text, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, Style.FontSize, word.Done ? textBrush : pendingBrush, pixelsPerDip);
                     // Puts every word on the family baseline so words with different glyph heights
                     // line up.
                     context.DrawText(formatted, new Point(x, y + ascent - formatted.Baseline));
@@ -206,5 +206,5 @@ public sealed class CaptionBar
     /// <summary>
     /// A pixels-per-dip of 1 on the 96 dpi target makes one drawing unit one bitmap pixel.
     /// </summary>
-    private readonly double dpi = 1.0;
+    private readonly double pixelsPerDip = 1.0;
 }

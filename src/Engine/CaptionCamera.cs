@@ -107,10 +107,10 @@ public sealed class CaptionCamera : IDisposable
             Fail(Kind.NotInstalled, "Part of the app is missing (the caption camera). Reinstall MelriTec.");
             return;
         }
-        var action = Marshal.GetDelegateForFunctionPointer<HResultFn>(NativeLibrary.GetExport(library, "BrirenixCamStart"));
+        var start = Marshal.GetDelegateForFunctionPointer<HResultFn>(NativeLibrary.GetExport(library, "BrirenixCamStart"));
         stop = Marshal.GetDelegateForFunctionPointer<HResultFn>(NativeLibrary.GetExport(library, "BrirenixCamStop"));
         // A negative HRESULT means failure.
-        var hr = action();
+        var hr = start();
         if (hr < 0)
         {
             // REGDB_E_CLASSNOTREG: the camera's registration is gone.

@@ -154,7 +154,7 @@ public sealed class CaptionPipeline
 
             var styleChanged = ApplyStyle(composer, bar);
 
-            int width; int height; int stride; var captioned = hasFrame;
+            int width; int height; int stride; var fresh = hasFrame;
             lock (gate)
             {
                 if (hasFrame && latestFresh)
@@ -164,9 +164,9 @@ public sealed class CaptionPipeline
                     width = latestW; height = latestH; stride = latestStride;
                     latestFresh = false;
                 }
-                else { width = height = stride = 0; captioned = false; }
+                else { width = height = stride = 0; fresh = false; }
             }
-            if (captioned) composer.DrawVideo(webcamPixels, width, height, stride);
+            if (fresh) composer.DrawVideo(webcamPixels, width, height, stride);
             else
             {
                 // With no new frame, a pass is skipped while the webcam delivered within the last

@@ -90,15 +90,15 @@ public sealed class FrameComposer
     // Per-pixel source coordinates and 8-bit fractions for one axis of the resize.
     private int[] xs = Array.Empty<int>(), ys = Array.Empty<int>();
     private ushort[] xw = Array.Empty<ushort>(), yw = Array.Empty<ushort>();
-    private int mapW, mapH;
+    private int mapKeyX, mapKeyY;
 
     private void BuildMaps(int cw, int ch, int cx, int cy)
     {
         var r = Layout.Video;
         // Packs the crop width and x offset into one key, so 1920 and 320 give 19200320, and
         // likewise for height; a matching key keeps the current maps.
-        if (mapW == cw * 10_000 + cx && mapH == ch * 10_000 + cy) return;
-        mapW = cw * 10_000 + cx; mapH = ch * 10_000 + cy;
+        if (mapKeyX == cw * 10_000 + cx && mapKeyY == ch * 10_000 + cy) return;
+        mapKeyX = cw * 10_000 + cx; mapKeyY = ch * 10_000 + cy;
         (xs, xw) = Map(r.Width, cw, cx);
         (ys, yw) = Map(r.Height, ch, cy);
     }

@@ -429,8 +429,8 @@ public sealed class RecognitionLink
                 ? v.GetString()!
                 : "";
 
-        bool Bool(string label) =>
-            obj.TryGetProperty(label, out var v) && v.ValueKind == JsonValueKind.True;
+        bool Bool(string field) =>
+            obj.TryGetProperty(field, out var v) && v.ValueKind == JsonValueKind.True;
 
         switch (Str("type"))
         {

@@ -15,7 +15,7 @@ using Windows.Media.MediaProperties;
 namespace MelriTec.Engine;
 
 /// <summary>
-/// Webcam lip-read feed via Windows.Media.Capture.Frames. Picks the format closest to 720p
+/// Webcam feed via Windows.Media.Capture.Frames. Picks the format closest to 720p
 /// (at most 1920 wide), preferring the highest frame rate among equals.
 /// </summary>
 public sealed class WebcamCapture : IAsyncDisposable

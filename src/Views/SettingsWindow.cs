@@ -168,16 +168,16 @@ sealed class SettingsWindow : Window
         };
         // Row 0 holds the headers, so with three shortcuts the rows run from 1 to 3 and the grid
         // ends with four row definitions.
-        int takeRow = 1;
+        int row = 1;
         foreach (var (shortcut, _, keys) in Hotkeys.All)
         {
             table.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            cell(names[shortcut], takeRow, 0);
-            cell(keys, takeRow, 1);
+            cell(names[shortcut], row, 0);
+            cell(keys, row, 1);
             // The global form is the same key with Ctrl+Alt in front, for example S becomes
             // Ctrl+Alt+S.
-            cell($"Ctrl+Alt+{keys}", takeRow, 2);
-            takeRow++;
+            cell($"Ctrl+Alt+{keys}", row, 2);
+            row++;
         }
         var taken = UI.Text("", 12, color: UI.Orange);
         void updateTaken()
@@ -370,7 +370,7 @@ sealed class SettingsWindow : Window
                 foreach (var (device, name) in cameras) box.Items.Add(new ComboBoxItem { Content = name, Tag = device });
                 // If the saved camera is no longer present, the first one is shown as selected,
                 // but the model is not switched to it.
-                int chosen = cameras.ToList().FindIndex(c => c.Item1 == model.Settings.WebcamID);
+                int chosen = cameras.ToList().FindIndex(c => c.Id == model.Settings.WebcamID);
                 // Set before the handler is attached, so picking the initial item does not switch
                 // cameras.
                 box.SelectedIndex = chosen >= 0 ? chosen : 0;

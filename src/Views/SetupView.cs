@@ -195,15 +195,15 @@ internal sealed class SetupView : ContentControl
     private UIElement CaptionCameraPage()
     {
         var header = Header("The caption camera", "Your video with your captions underneath, as a camera your video conversation apps can choose.");
-        var engine = model.Camera;
-        // Refresh never rebuilds this page, so the status shown is the engine's state when the
+        var camera = model.Camera;
+        // Refresh never rebuilds this page, so the status shown is the camera's state when the
         // page was entered.
-        UIElement body = engine.IsOn
+        UIElement body = camera.IsOn
             ? UI.Row(16, UI.Glyph("\uE73E", 26, UI.Green),
                 UI.Stack(8, UI.Text("The caption camera is on.", 15, FontWeights.SemiBold),
                     UI.Text("It appears as MelriTec in your video conversation apps while this app is open.", 13, color: UI.Secondary)))
             : UI.Row(16, UI.Glyph("\uE7BA", 26, UI.Orange),
-                UI.Stack(8, UI.Text("The caption camera isn't on", 15, FontWeights.SemiBold), UI.Text(engine.Problem, 13, color: UI.Secondary)));
+                UI.Stack(8, UI.Text("The caption camera isn't on", 15, FontWeights.SemiBold), UI.Text(camera.Problem, 13, color: UI.Secondary)));
         return UI.Stack(22, header, UI.Panel(body, 18));
     }
 

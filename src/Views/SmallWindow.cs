@@ -241,16 +241,16 @@ internal sealed class SmallWindow : Window
 
     private void Refresh()
     {
-        var engine = model.Display;
-        glyph.Text = EngineDisplayInfo.Glyph(engine);
-        glyph.Foreground = new SolidColorBrush(EngineDisplayInfo.Color(engine));
-        title.Text = EngineDisplayInfo.Title(engine);
+        var display = model.Display;
+        glyph.Text = EngineDisplayInfo.Glyph(display);
+        glyph.Foreground = new SolidColorBrush(EngineDisplayInfo.Color(display));
+        title.Text = EngineDisplayInfo.Title(display);
 
-        var color = EngineDisplayInfo.Color(engine);
+        var color = EngineDisplayInfo.Color(display);
         // The border is drawn in the engine's colour at alpha 0xCC when it glows and 0x33
         // otherwise.
         frame.BorderBrush = new SolidColorBrush(
-            Color.FromArgb(EngineDisplayInfo.Glows(engine) ? (byte)0xCC : (byte)0x33, color.R, color.G, color.B));
+            Color.FromArgb(EngineDisplayInfo.Glows(display) ? (byte)0xCC : (byte)0x33, color.R, color.G, color.B));
 
         startStop.Content = UI.Glyph(model.CaptionsActive ? "\uE71A" : "\uE768", 13);
         startStop.ToolTip = model.CaptionsActive ? "Stop captions" : "Start captions";
@@ -267,13 +267,13 @@ internal sealed class SmallWindow : Window
             // When the caption text begins with the committed text, the remainder is the pending
             // part. For example, committed "Hello" and caption "Hello there" give "there".
             // Otherwise the whole caption text is shown as pending.
-            var sign = model.CaptionText.StartsWith(finalText, StringComparison.Ordinal)
+            var pending = model.CaptionText.StartsWith(finalText, StringComparison.Ordinal)
                 ? model.CaptionText[finalText.Length..].Trim()
                 : model.CaptionText;
             captions.Inlines.Add(new Run(finalText) { Foreground = Brushes.White });
             // A space separates the parts only when committed text exists. Pending text is
             // half-transparent white.
-            captions.Inlines.Add(new Run((finalText.Length > 0 ? " " : "") + sign)
+            captions.Inlines.Add(new Run((finalText.Length > 0 ? " " : "") + pending)
             { Foreground = new SolidColorBrush(Color.FromArgb(0x80, 0xFF, 0xFF, 0xFF)) });
         }
 
