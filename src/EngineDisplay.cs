@@ -1,10 +1,10 @@
 /*
- * Tray display states, with fixed numeric values from zero to five.
+ * The captions engine's display states, with fixed numeric values from zero to five.
  */
 namespace MelriTec;
 
 /// <summary>
-/// Display state for the tray.
+/// Display state for the main window's pill and the small window.
 /// </summary>
 internal enum EngineDisplay
 {
